@@ -61,6 +61,7 @@ namespace VSTAReflectionHelper
            return infoText;
        }
 
+       bool m_Resolving;
        Assembly curDomain_AssemblyResolve(Object sender, System.ResolveEventArgs args)
        {
            // A requested name that is an existing file path is loaded from that file, otherwise it
@@ -69,9 +70,23 @@ namespace VSTAReflectionHelper
            {
                return Assembly.LoadFrom(args.Name);
            }
+           else if (m_Resolving)
+           {
+               // Load below raises this event again when probing cannot find the name; giving up
+               // here lets that Load throw instead of recursing.
+               return null;
+           }
            else
            {
-               return Assembly.Load(args.Name);
+               m_Resolving = true;
+               try
+               {
+                   return Assembly.Load(args.Name);
+               }
+               finally
+               {
+                   m_Resolving = false;
+               }
            }
        }
        bool GetWizardDetails(Type ClassType, out string strInfo)
