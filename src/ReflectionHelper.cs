@@ -22,6 +22,7 @@ namespace VSTAReflectionHelper
     {
        string m_MacroAssemblyPath; 
        string m_MacroTypeName;
+       bool m_Resolving;
        public ReflectionHelper()
        {
            // The name must contain '#': for "C:\x\Lib.dll#Module1", the path is "C:\x\Lib.dll" and
@@ -61,7 +62,6 @@ namespace VSTAReflectionHelper
            return infoText;
        }
 
-       bool m_Resolving;
        Assembly curDomain_AssemblyResolve(Object sender, System.ResolveEventArgs args)
        {
            // A requested name that is an existing file path is loaded from that file, otherwise it
