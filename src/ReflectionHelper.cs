@@ -37,10 +37,10 @@ namespace VSTAReflectionHelper
            // The handler is registered before loading so the load and the later type enumeration
            // can resolve dependencies.
            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(curDomain_AssemblyResolve);
-           Assembly ass = Assembly.Load(m_MacroAssemblyPath);
+           Assembly assembly = Assembly.Load(m_MacroAssemblyPath);
            try
            {
-               foreach (Type classType in ass.GetTypes())
+               foreach (Type classType in assembly.GetTypes())
                {
                    if (classType.IsClass)
                    {
@@ -89,7 +89,7 @@ namespace VSTAReflectionHelper
                }
            }
        }
-       bool GetWizardDetails(Type ClassType, out string strInfo)
+       bool GetWizardDetails(Type classType, out string strInfo)
        {
            strInfo = "";
            string description = "";
@@ -98,35 +98,35 @@ namespace VSTAReflectionHelper
            int version = 0;
            // GetMethod by name finds only public methods, and Invoke with a null target requires
            // them to be static and parameterless.
-           MethodInfo versionMethod = ClassType.GetMethod("GetWizardVersion");
+           MethodInfo versionMethod = classType.GetMethod("GetWizardVersion");
            if (versionMethod == null)
            {
                return false;
            }
 
            version = (int)versionMethod.Invoke(null, null);
-           MethodInfo nameMethod = ClassType.GetMethod("GetWizardName");
+           MethodInfo nameMethod = classType.GetMethod("GetWizardName");
            if (nameMethod == null)
            {
                return false;
            }
 
            name = (string)nameMethod.Invoke(null, null);
-           MethodInfo descMethod = ClassType.GetMethod("GetWizardInfo");
+           MethodInfo descMethod = classType.GetMethod("GetWizardInfo");
            if (descMethod == null)
            {
                return false;
            }
 
            description = (string)descMethod.Invoke(null, null);
-           MethodInfo categoryMethod = ClassType.GetMethod("GetWizardCategory");
+           MethodInfo categoryMethod = classType.GetMethod("GetWizardCategory");
            if (categoryMethod == null)
            {
                return false;
            }
 
            category = (string)categoryMethod.Invoke(null, null);
-           MethodInfo zenOnWizardMethod = ClassType.GetMethod("IsZenOnWizard");
+           MethodInfo zenOnWizardMethod = classType.GetMethod("IsZenOnWizard");
            if (zenOnWizardMethod == null)
            {
                return false;
@@ -134,7 +134,7 @@ namespace VSTAReflectionHelper
            string zenOnWizard = (bool)zenOnWizardMethod.Invoke(null, null) == true ? "1" : "0";
            // Description comes before name: class Foo with description "D", name "N", category
            // "C", flag true and version 3 gives "Foo,D,N,C,1,3|".
-           strInfo = ClassType.Name.ToString() + "," + description + "," + name + "," + category + "," + zenOnWizard + "," + version.ToString() + "|";
+           strInfo = classType.Name.ToString() + "," + description + "," + name + "," + category + "," + zenOnWizard + "," + version.ToString() + "|";
            return true;
        }
 
@@ -149,27 +149,27 @@ namespace VSTAReflectionHelper
            AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve += new ResolveEventHandler(MyReflectionOnlyResolveEventHandler);
            // Reflection-only loading inspects types without running code, so dependencies come
            // only through the handler registered above.
-           Assembly ass = Assembly.ReflectionOnlyLoadFrom(m_MacroAssemblyPath);
+           Assembly assembly = Assembly.ReflectionOnlyLoadFrom(m_MacroAssemblyPath);
            try
            {
 
-               Type[] types = ass.GetTypes();
+               Type[] types = assembly.GetTypes();
 
-               Type testType = null;
+               Type macroType = null;
                foreach (Type classType in  types)
                {
                    // Matching is by substring, so "Module1" matches both "Lib.Module1" and
                    // "Lib.Module10", and the first in GetTypes order wins.
                    if (classType.FullName.Contains("." + m_MacroTypeName))
                    {
-                       testType = classType;
+                       macroType = classType;
                        break;
                    }
                }
-               if (testType != null)
+               if (macroType != null)
                {
-                   MethodInfo[] methodInfo = testType.GetMethods();
-                   foreach (MethodInfo info in methodInfo)
+                   MethodInfo[] methods = macroType.GetMethods();
+                   foreach (MethodInfo info in methods)
                    {
                        //add only methods without parameters
                        if (info.GetParameters().Length == 0 && info.Name.Contains("Macro"))
