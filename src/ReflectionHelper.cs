@@ -18,7 +18,7 @@ namespace VSTAReflectionHelper
     /// and reflection run in this domain.
     /// </summary>
     [Serializable]
-    public class ReflectionHelper : System.MarshalByRefObject
+    public class ReflectionHelper : MarshalByRefObject
     {
        string m_MacroAssemblyPath; 
        string m_MacroTypeName;
@@ -62,7 +62,7 @@ namespace VSTAReflectionHelper
            return infoText;
        }
 
-       Assembly curDomain_AssemblyResolve(Object sender, System.ResolveEventArgs args)
+       Assembly curDomain_AssemblyResolve(Object sender, ResolveEventArgs args)
        {
            // A requested name that is an existing file path is loaded from that file, otherwise it
            // is treated as a display name.
@@ -131,10 +131,10 @@ namespace VSTAReflectionHelper
            {
                return false;
            }
-           string zenOnWizard = (bool)zenOnWizardMethod.Invoke(null, null) == true ? "1" : "0";
+           string zenOnWizard = (bool)zenOnWizardMethod.Invoke(null, null) ? "1" : "0";
            // Description comes before name: class Foo with description "D", name "N", category
            // "C", flag true and version 3 gives "Foo,D,N,C,1,3|".
-           strInfo = classType.Name.ToString() + "," + description + "," + name + "," + category + "," + zenOnWizard + "," + version.ToString() + "|";
+           strInfo = classType.Name + "," + description + "," + name + "," + category + "," + zenOnWizard + "," + version.ToString() + "|";
            return true;
        }
 
@@ -152,11 +152,8 @@ namespace VSTAReflectionHelper
            Assembly assembly = Assembly.ReflectionOnlyLoadFrom(m_MacroAssemblyPath);
            try
            {
-
-               Type[] types = assembly.GetTypes();
-
                Type macroType = null;
-               foreach (Type classType in  types)
+               foreach (Type classType in assembly.GetTypes())
                {
                    // Matching is by substring, so "Module1" matches both "Lib.Module1" and
                    // "Lib.Module10", and the first in GetTypes order wins.
@@ -168,8 +165,7 @@ namespace VSTAReflectionHelper
                }
                if (macroType != null)
                {
-                   MethodInfo[] methods = macroType.GetMethods();
-                   foreach (MethodInfo info in methods)
+                   foreach (MethodInfo info in macroType.GetMethods())
                    {
                        //add only methods without parameters
                        if (info.GetParameters().Length == 0 && info.Name.Contains("Macro"))
@@ -194,9 +190,9 @@ namespace VSTAReflectionHelper
            string assemblyLocation = Path.GetDirectoryName(m_MacroAssemblyPath) + "\\" + assemblyName.Name + ".dll";   
            if (File.Exists(assemblyLocation))
            {
-               return System.Reflection.Assembly.ReflectionOnlyLoadFrom(assemblyLocation);
+               return Assembly.ReflectionOnlyLoadFrom(assemblyLocation);
            }
-           return System.Reflection.Assembly.ReflectionOnlyLoad(args.Name);
+           return Assembly.ReflectionOnlyLoad(args.Name);
        }
         
     }
